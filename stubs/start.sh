@@ -20,14 +20,14 @@ JSON
 mono stubs/UpdateServer/bin/Debug/net48/UpdateServer.exe "$work/content" "$port" &
 server=$!
 trap 'kill "$server"' EXIT
-sleep 1
+for _ in $(seq 50); do (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null && break; sleep 0.2; done
 cd "$work/game"
 if [ -n "${DISPLAY:-}" ]; then
   MONO_IOMAP=all mono PrineNia.exe
 else
   MONO_IOMAP=all xvfb-run -a -s "-screen 0 1024x768x24" mono PrineNia.exe
 fi
-sleep 1
+for _ in $(seq 50); do [ -f game_started.txt ] && break; sleep 0.2; done
 echo "Game folder: $work/game"
 find . -type f | sort
 cat game_started.txt
