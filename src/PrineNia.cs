@@ -551,7 +551,7 @@ namespace PrineNia
 
         private void UpdateWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            UpdateResult result = e.Result as UpdateResult;
+            UpdateResult result = e.Error == null ? e.Result as UpdateResult : null;
 
             if (result != null && result.Success) {
                 LaunchGameAndExit();

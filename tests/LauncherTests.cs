@@ -104,6 +104,20 @@ namespace PrineNia.Tests
         }
 
         [Fact]
+        public void OffersRetryWhenTheUpdateThrows()
+        {
+            int port = FreePort();
+            Serve(port, "{\"version\":\"1\",\"platform\":\"pc\",\"files\":[{\"path\":\"data/no_url.bin\",\"size\":1,\"md5\":\"00\"}]}");
+            Process launcher = RunLauncher(Url(port), Url(port));
+
+            Assert.True(WaitFor(() => LauncherLog().Contains("File missing: data/no_url.bin")), LauncherLog());
+            Thread.Sleep(1000);
+            Click(26 + 80, 230 + 20);
+            Assert.True(WaitFor(() => Regex.Matches(requests.ToString(), "GET /api/updates/manifest").Count == 2), "Retry did not ask again");
+            Assert.False(launcher.HasExited);
+        }
+
+        [Fact]
         public void RefusesManifestPathOutsideGameFolderThenCloses()
         {
             int port = FreePort();
