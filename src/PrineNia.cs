@@ -96,7 +96,7 @@ namespace PrineNia
             if (File.Exists(bgPath))
             {
                 try {
-                    this.BackgroundImage = Image.FromFile(bgPath);
+                    this.BackgroundImage = Image.FromStream(new MemoryStream(File.ReadAllBytes(bgPath)));
                     this.BackgroundImageLayout = ImageLayout.Stretch;
                 } catch {}
             }
@@ -117,7 +117,7 @@ namespace PrineNia
             {
                 try {
                     PictureBox picLogo = new PictureBox();
-                    picLogo.Image = Image.FromFile(logoImgPath);
+                    picLogo.Image = Image.FromStream(new MemoryStream(File.ReadAllBytes(logoImgPath)));
                     picLogo.SizeMode = PictureBoxSizeMode.Zoom;
                     picLogo.BackColor = Color.Transparent;
                     picLogo.Location = new Point(24, 15);
