@@ -444,6 +444,8 @@ namespace PrineNia
                             wc.Headers.Add("User-Agent", "PrineNia/1.0");
                             wc.DownloadFile(dlUrl, tempPath);
                         }
+                        if (new FileInfo(tempPath).Length != file.GetSize() || !string.Equals(CalculateMD5(tempPath), file.md5, StringComparison.OrdinalIgnoreCase))
+                            throw new InvalidDataException("el archivo descargado no coincide con el manifiesto");
                         if (File.Exists(localPath)) File.Delete(localPath);
                         File.Move(tempPath, localPath);
                         ok = true;
