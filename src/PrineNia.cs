@@ -427,8 +427,7 @@ namespace PrineNia
 
                 string dlUrl = file.url;
                 if (!dlUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase) && !dlUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) {
-                    string baseU = activeApiUrl.TrimEnd('/');
-                    dlUrl = baseU + "/" + file.url.TrimStart('/');
+                    dlUrl = activeApiUrl.TrimEnd('/') + "/" + file.url.TrimStart('/');
                 }
 
                 string dir = Path.GetDirectoryName(localPath);
