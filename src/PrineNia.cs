@@ -404,7 +404,7 @@ namespace PrineNia
             // Raise the connection limit for parallel downloads
             ServicePointManager.DefaultConnectionLimit = 16;
 
-            int totalQ = filesToDownload.Count;
+            int totalCount = filesToDownload.Count;
             int doneCount = 0;
             int failCount = 0;
             string firstErr = null;
@@ -465,11 +465,11 @@ namespace PrineNia
                 }
 
                 int done = Interlocked.Increment(ref doneCount);
-                int pct = 25 + (int)((done * 75.0) / totalQ);
-                int dpct = totalQ > 0 ? Math.Min(100, (int)((done * 100.0) / totalQ)) : 100;
+                int pct = 25 + (int)((done * 75.0) / totalCount);
+                int dpct = totalCount > 0 ? Math.Min(100, (int)((done * 100.0) / totalCount)) : 100;
                 updateWorker.ReportProgress(pct, new ProgressInfo {
-                    Status = string.Format("Descargando contenido del juego ({0}/{1})... Por favor espera", done, totalQ),
-                    Detail = string.Format("Progreso: {0}% ({1}/{2})", dpct, done, totalQ),
+                    Status = string.Format("Descargando contenido del juego ({0}/{1})... Por favor espera", done, totalCount),
+                    Detail = string.Format("Progreso: {0}% ({1}/{2})", dpct, done, totalCount),
                     Percent = Math.Min(100, pct)
                 });
             });
